@@ -13,7 +13,7 @@ namespace LANRORIA.Lync.NewMessage
         public static void Install(string sCWEName, string sCWEGuid, string sTargetUri, string sEstosMetaDirContext)
         {
             string currLocation = Assembly.GetExecutingAssembly().Location;
-            currLocation = currLocation.Substring(0, currLocation.LastIndexOf("\\"));
+            currLocation = currLocation.Substring(0, currLocation.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
 
             String strkeyFxRoot = @"SOFTWARE\Microsoft\Communicator\ContextConversations";
 

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Microsoft.Win32;
 using Xunit;
 
 namespace LANRORIA.Lync.NewMessage.Tests
@@ -36,6 +37,30 @@ namespace LANRORIA.Lync.NewMessage.Tests
 
             Assert.Contains("Register Contextmenu: /install /messageType Fax /targetUri sip:bot@company.lan", sOutput);
             Assert.Contains("/searchField: overwrite standard lookup field for address resolution", sOutput);
+        }
+
+        [Fact]
+        public void InstallWritesTheContextMenuAndUninstallRemovesIt()
+        {
+            const string sRoot = @"SOFTWARE\Microsoft\Communicator\ContextConversations";
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+
+            Run("/install", "/messageType", "Telex");
+            Assert.Null(Registry.LocalMachine.OpenSubKey(sRoot));
+
+            Run("/install", "/messageType", "Fax", "/targetUri", "sip:faxbot@company.lan", "/estosMetaDirContext", "dc=partner");
+            Run("/install", "/messageType", "sms");
+            RegistryKey fax = Registry.LocalMachine.OpenSubKey(sRoot + @"\{72914687-C28A-480C-8915-969596D19498}");
+            Assert.Equal("New Fax", fax.OpenSubKey("ContextData").GetValue("InitMessage"));
+            Assert.Equal("ZeroFootprint", fax.OpenSubKey("Delivery").GetValue("DeliveryMode"));
+            RegistryKey instance = fax.OpenSubKey("Instance").OpenSubKey(fax.OpenSubKey("Instance").GetSubKeyNames().Single());
+            Assert.Equal("LANRORIA.Lync.NewMessage.exe", instance.GetValue("Program"));
+            Assert.Equal(g_sBin.TrimEnd('/'), instance.GetValue("Folder"));
+            Assert.Equal("/userUri \"%1\" /contactUris \"%2\" /messageType \"Fax\" /targetUri \"sip:faxbot@company.lan\" /estosMetaDirContext \"dc=partner\"", instance.GetValue("Parameters"));
+            Assert.Equal(new[] { "{72914687-c28a-480c-8915-969596d19498}", "{8d5511b6-0c42-4aa0-b7ae-1387de735d14}" }, Registry.LocalMachine.OpenSubKey(sRoot).GetSubKeyNames().Select(s => s.ToLower()).OrderBy(s => s));
+
+            Run("/uninstall", "/messageType", "SMS");
+            Assert.Equal(new[] { "{72914687-c28a-480c-8915-969596d19498}" }, Registry.LocalMachine.OpenSubKey(sRoot).GetSubKeyNames().Select(s => s.ToLower()));
         }
     }
 }
