@@ -287,7 +287,7 @@ namespace LANRORIA.Lync.NewMessage
                                 String sFilter = null;
                                 if (String.IsNullOrWhiteSpace(sLdapFilter))
                                 {
-                                    sFilter = string.Format("(&(|(displayName=*{0}*)(telephoneNumber={0})(telephoneNumberCompanyMain={0})(mail={0})))", EscapeLdapFilterValue(sContactUri));
+                                    sFilter = string.Format("(&(|(displayName=*{0}*)(telephoneNumber={0})(telephoneNumberCompanyMain={0})(mail={0})))", EscapeLdapFilterValue(sContactUri.Substring(sContactUri.IndexOf(":") + 1)));
                                 }
                                 else
                                 {
@@ -653,7 +653,7 @@ namespace LANRORIA.Lync.NewMessage
             try
             {
                 Trace.WriteLine(filter);
-                using (DirectorySearcher searcher = new DirectorySearcher())
+                using (DirectorySearcher searcher = new DirectorySearcher(new DirectoryEntry()))
                 {
                     if (!string.IsNullOrEmpty(filter))
                     {

@@ -62,5 +62,42 @@ namespace LANRORIA.Lync.NewMessage.Tests
             Run("/uninstall", "/messageType", "SMS");
             Assert.Equal(new[] { "{72914687-c28a-480c-8915-969596d19498}" }, Registry.LocalMachine.OpenSubKey(sRoot).GetSubKeyNames().Select(s => s.ToLower()));
         }
+
+        [Fact]
+        public void FaxTakesNumberAndNameFromActiveDirectory()
+        {
+            Assert.Equal("fqsend /calledPartyNumber FAX:+494011119 /calledPartyName Alice Adams\n", Run("/userUri", "sip:me@company.lan", "/contactUris", "<sip:alice@company.lan>", "/messageType", "Fax"));
+        }
+
+        [Fact]
+        public void SmsTakesNumberAndNameFromTheMetaDirectory()
+        {
+            Assert.Equal("fqsend /calledPartyNumber SMS:+491703333333 /calledPartyName Carol Clark\n", Run("/userUri", "sip:me@company.lan", "/contactUris", "<sip:carol@partner.lan>", "/messageType", "SMS", "/estosMetaDir", "localhost"));
+        }
+
+        [Fact]
+        public void FaxToATelUriTakesTheNumberFromTheCommandLineAndTheNameFromLync()
+        {
+            Assert.Equal("fqsend /calledPartyNumber FAX:+4930123456 /calledPartyName Dave Doe\n", Run("/userUri", "sip:me@company.lan", "/contactUris", "<tel:+4930123456>", "/messageType", "fax"));
+        }
+
+        [Fact]
+        public void SmsTakesTheMobileEndpointFromLync()
+        {
+            Assert.Equal("fqsend /calledPartyNumber SMS:+491705555555 /calledPartyName Erin Example\n", Run("/userUri", "sip:me@company.lan", "/contactUris", "<sip:erin@company.lan>", "/messageType", "sms"));
+        }
+
+        [Fact]
+        public void SearchFieldReplacesTheLookedUpAttribute()
+        {
+            Assert.Equal("fqsend /calledPartyNumber FAX:+491701111111 /calledPartyName Alice Adams\n", Run("/userUri", "sip:me@company.lan", "/contactUris", "<sip:alice@company.lan>", "/messageType", "Fax", "/searchField", "mobile"));
+        }
+
+        [Fact]
+        public void ContactUrisAreCutToSipAndTelUris()
+        {
+            Assert.Equal("fqsend /calledPartyNumber FAX:+494011119;+498922229 /calledPartyName Bob Baker\n", Run("/userUri", "sip:me@company.lan", "/contactUris", "<sip:alice@company.lan;opaque=user:epid:x;gruu>,<bob@supplier.lan>,<tel:+498922222;phone-context=company.lan>", "/messageType", "Fax"));
+            Assert.Equal("", Run("/userUri", "sip:me@company.lan", "/messageType", "Fax"));
+        }
     }
 }
