@@ -99,5 +99,43 @@ namespace LANRORIA.Lync.NewMessage.Tests
             Assert.Equal("fqsend /calledPartyNumber FAX:+494011119;+498922229 /calledPartyName Bob Baker\n", Run("/userUri", "sip:me@company.lan", "/contactUris", "<sip:alice@company.lan;opaque=user:epid:x;gruu>,<bob@supplier.lan>,<tel:+498922222;phone-context=company.lan>", "/messageType", "Fax"));
             Assert.Equal("", Run("/userUri", "sip:me@company.lan", "/messageType", "Fax"));
         }
+
+        [Fact]
+        public void InlineFaxSendsTheFileChosenInTheDialog()
+        {
+            string sFile = Path.GetTempFileName();
+            string[] args = { "/userUri", "sip:me@company.lan", "/contactUris", "<sip:alice@company.lan>", "/messageType", "Fax", "/inline", "/targetUri", "sip:faxbot@company.lan" };
+            using (Process process = Start(args))
+            {
+                Process.Start("xdotool", "search --sync --onlyvisible --name ^Open$ type " + sFile).WaitForExit();
+                Process.Start("xdotool", "key Return").WaitForExit();
+                Assert.Equal("StartConversation ContextChat with sip:faxbot@company.lan\nSupportsRichText = True\nFirstInstantMessage = number:+494011119\nContextApplicationId = {FFBCC811-076C-4E50-AE5D-F55DAC0309C4}\nContextApplicationData = " + sFile + "\nOpenExtensibilityWindow {FFBCC811-076C-4E50-AE5D-F55DAC0309C4}\nFlashExtensibilityWindow {FFBCC811-076C-4E50-AE5D-F55DAC0309C4}\n", process.StandardOutput.ReadToEnd());
+            }
+
+            using (Process process = Start(args))
+            {
+                Process.Start("xdotool", "search --sync --onlyvisible --name ^Open$ key Escape").WaitForExit();
+                Assert.Equal("StartConversation InstantMessage with sip:faxbot@company.lan\nSupportsRichText = True\nFirstInstantMessage = number:+494011119\nContextApplicationId = {FFBCC811-076C-4E50-AE5D-F55DAC0309C4}\nOpenExtensibilityWindow {FFBCC811-076C-4E50-AE5D-F55DAC0309C4}\nFlashExtensibilityWindow {FFBCC811-076C-4E50-AE5D-F55DAC0309C4}\n", process.StandardOutput.ReadToEnd());
+            }
+        }
+
+        [Fact]
+        public void InlineSmsStartsTheSmsConversation()
+        {
+            Assert.Equal("StartConversation InstantMessage with sip:smsbot@company.lan\nSupportsRichText = True\nFirstInstantMessage = number:+491705555555\nContextApplicationId = {F5BCC811-076C-4E50-AE5D-F55DAC0309C4}\nInitialMessage = \r\r\nOpenExtensibilityWindow {F5BCC811-076C-4E50-AE5D-F55DAC0309C4}\nFlashExtensibilityWindow {F5BCC811-076C-4E50-AE5D-F55DAC0309C4}\n", Run("/userUri", "sip:me@company.lan", "/contactUris", "<sip:erin@company.lan>", "/messageType", "SMS", "/inline", "/targetUri", "sip:smsbot@company.lan"));
+        }
+
+        [Fact]
+        public void OmgstateStartsTheOmgConversation()
+        {
+            Assert.Equal("StartConversation InstantMessage with sip:omgbot@company.lan\nSupportsRichText = True\nContextApplicationId = {F390BDA7-F735-4116-B226-1A51FE81766F}\nFirstInstantMessage = \r\r\nInitialMessage = \r\r\nOpenExtensibilityWindow {F390BDA7-F735-4116-B226-1A51FE81766F}\nFlashExtensibilityWindow {F390BDA7-F735-4116-B226-1A51FE81766F}\n", Run("/userUri", "sip:me@company.lan", "/contactUris", "<sip:alice@company.lan>", "/messageType", "omgstate", "/targetUri", "sip:omgbot@company.lan"));
+        }
+
+        [Fact]
+        public void WeatherSendsTheContactsLocationOrBerlin()
+        {
+            Assert.Equal("StartConversation InstantMessage with sip:weatherbot@company.lan\nSupportsRichText = True\nContextApplicationId = {F03CFCE7-4AFC-45ED-B8BD-5AF96633577C}\nFirstInstantMessage = Hamburg\nInitialMessage = Hamburg\nOpenExtensibilityWindow {F03CFCE7-4AFC-45ED-B8BD-5AF96633577C}\nFlashExtensibilityWindow {F03CFCE7-4AFC-45ED-B8BD-5AF96633577C}\n", Run("/userUri", "sip:me@company.lan", "/contactUris", "<sip:alice@company.lan>", "/messageType", "weather", "/targetUri", "sip:weatherbot@company.lan"));
+            Assert.Contains("FirstInstantMessage = Berlin\n", Run("/userUri", "sip:me@company.lan", "/contactUris", "<sip:erin@company.lan>", "/messageType", "weather", "/targetUri", "sip:weatherbot@company.lan"));
+        }
     }
 }
