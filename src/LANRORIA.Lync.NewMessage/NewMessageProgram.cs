@@ -606,12 +606,19 @@ namespace LANRORIA.Lync.NewMessage
                         String.Compare(g_sMessageType, "fax", true) == 0 ? CWE_FAX_APPID : String.Compare(g_sMessageType, "sms", true) == 0 ? CWE_SMS_APPID : String.Compare(g_sMessageType, "omgstate", true) == 0 ? CWE_OMG_APPID : CWE_WEATHER_APPID,
                         iaOpenExtensibilityResult =>
                         {
-                            if (iaOpenExtensibilityResult.IsCompleted)
+                            try
                             {
-                                ((ConversationWindow)iaOpenExtensibilityResult.AsyncState).EndOpenExtensibilityWindow(iaOpenExtensibilityResult);
-                                ((ConversationWindow)iaOpenExtensibilityResult.AsyncState).FlashExtensibilityWindow(
-                                        String.Compare(g_sMessageType, "fax", true) == 0 ? CWE_FAX_APPID : String.Compare(g_sMessageType, "sms", true) == 0 ? CWE_SMS_APPID : String.Compare(g_sMessageType, "omgstate", true) == 0 ? CWE_OMG_APPID : CWE_WEATHER_APPID,
-                                        true);
+                                if (iaOpenExtensibilityResult.IsCompleted)
+                                {
+                                    ((ConversationWindow)iaOpenExtensibilityResult.AsyncState).EndOpenExtensibilityWindow(iaOpenExtensibilityResult);
+                                    ((ConversationWindow)iaOpenExtensibilityResult.AsyncState).FlashExtensibilityWindow(
+                                            String.Compare(g_sMessageType, "fax", true) == 0 ? CWE_FAX_APPID : String.Compare(g_sMessageType, "sms", true) == 0 ? CWE_SMS_APPID : String.Compare(g_sMessageType, "omgstate", true) == 0 ? CWE_OMG_APPID : CWE_WEATHER_APPID,
+                                            true);
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                Trace.WriteLine(ex.Message);
                             }
                             g_wait.Set();
                         }, g_cWindow);

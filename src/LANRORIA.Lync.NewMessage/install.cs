@@ -24,7 +24,7 @@ namespace LANRORIA.Lync.NewMessage
             string strCWEDialable = "SendKeys::me";
 
             string strGuide = strkeyFxRoot + @"\" + strCWEOutlookGUID;
-            RegistryKey cwekey = Registry.LocalMachine.OpenSubKey(@"" + strGuide);
+            RegistryKey cwekey = Registry.LocalMachine.OpenSubKey(@"" + strGuide, true);
             if (cwekey == null)
             {
                 cwekey = Registry.LocalMachine.CreateSubKey(@"" + strGuide);

@@ -48,6 +48,7 @@ namespace LANRORIA.Lync.NewMessage.Tests
             Run("/install", "/messageType", "Telex");
             Assert.Null(Registry.LocalMachine.OpenSubKey(sRoot));
 
+            Run("/install", "/messageType", "Fax");
             Run("/install", "/messageType", "Fax", "/targetUri", "sip:faxbot@company.lan", "/estosMetaDirContext", "dc=partner");
             Run("/install", "/messageType", "sms");
             RegistryKey fax = Registry.LocalMachine.OpenSubKey(sRoot + @"\{72914687-C28A-480C-8915-969596D19498}");
