@@ -17,46 +17,44 @@ namespace LANRORIA.Lync.NewMessage
 
             String strkeyFxRoot = @"SOFTWARE\Microsoft\Communicator\ContextConversations";
 
-            string strCWEOutlookName = sCWEName;
-            string strCWEOutlookGUID = sCWEGuid;
             string strCWEInstanceID = System.Threading.Thread.CurrentThread.ManagedThreadId.ToString();
             string strCWENumberFormat = "Add " + sCWEName;
             string strCWEDialable = "SendKeys::me";
 
-            string strGuide = strkeyFxRoot + @"\" + strCWEOutlookGUID;
-            RegistryKey cwekey = Registry.LocalMachine.OpenSubKey(@"" + strGuide, true);
+            string strCWEKeyPath = strkeyFxRoot + @"\" + sCWEGuid;
+            RegistryKey cwekey = Registry.LocalMachine.OpenSubKey(strCWEKeyPath, true);
             if (cwekey == null)
             {
-                cwekey = Registry.LocalMachine.CreateSubKey(@"" + strGuide);
+                cwekey = Registry.LocalMachine.CreateSubKey(strCWEKeyPath);
             }
 
-            RegistryKey cwekeyone = cwekey.CreateSubKey("ContextData");
-            cwekeyone.SetValue("SenderDisplayName", strCWEOutlookName);
-            cwekeyone.SetValue("InitMessage", "New " + strCWEOutlookName);
-            cwekeyone.SetValue("DialableString", strCWEDialable);
-            cwekeyone.SetValue("ContextData", "");
+            RegistryKey cwekeyContextData = cwekey.CreateSubKey("ContextData");
+            cwekeyContextData.SetValue("SenderDisplayName", sCWEName);
+            cwekeyContextData.SetValue("InitMessage", "New " + sCWEName);
+            cwekeyContextData.SetValue("DialableString", strCWEDialable);
+            cwekeyContextData.SetValue("ContextData", "");
 
-            RegistryKey cwekeytwo = cwekey.CreateSubKey("Delivery");
-            cwekeytwo.SetValue("DeliveryMode", "ZeroFootprint");
-            cwekeytwo.SetValue("CLSIDZeroFootprinterImplementingIZeroFootprintConversationAddIn", "687C4B7C-50EF-45B3-A71E-58A6616229A7");
-            cwekeytwo.SetValue("FriendlyName", strCWEOutlookName);
-            cwekeytwo.SetValue("CompanyName", "LANRORIA");
-            cwekeytwo.SetValue("Description", "A plugin for " + strCWEOutlookName);
-            cwekeytwo.SetValue("PluginId", strCWEOutlookGUID);
+            RegistryKey cwekeyDelivery = cwekey.CreateSubKey("Delivery");
+            cwekeyDelivery.SetValue("DeliveryMode", "ZeroFootprint");
+            cwekeyDelivery.SetValue("CLSIDZeroFootprinterImplementingIZeroFootprintConversationAddIn", "687C4B7C-50EF-45B3-A71E-58A6616229A7");
+            cwekeyDelivery.SetValue("FriendlyName", sCWEName);
+            cwekeyDelivery.SetValue("CompanyName", "LANRORIA");
+            cwekeyDelivery.SetValue("Description", "A plugin for " + sCWEName);
+            cwekeyDelivery.SetValue("PluginId", sCWEGuid);
 
-            RegistryKey cwekeythree = cwekey.CreateSubKey("Instance");
-            RegistryKey cwekeyfour = cwekeythree.CreateSubKey(@"" + strCWEInstanceID);
-            cwekeyfour.SetValue("ImageSmall", currLocation + @"\" + sCWEName + ".ico");
-            cwekeyfour.SetValue("Title", "Register > " + strCWEOutlookName);
-            cwekeyfour.SetValue("NumberFormat", strCWENumberFormat);
-            cwekeyfour.SetValue("MediaTypes", "");
-            cwekeyfour.SetValue("MenuLocationType", "ContactContextMenu");
-            cwekeyfour.SetValue("LabelFormat", "Send " + strCWEOutlookName);
-            cwekeyfour.SetValue("ContextData", "");
+            RegistryKey cwekeyInstance = cwekey.CreateSubKey("Instance");
+            RegistryKey cwekeyInstanceId = cwekeyInstance.CreateSubKey(strCWEInstanceID);
+            cwekeyInstanceId.SetValue("ImageSmall", currLocation + @"\" + sCWEName + ".ico");
+            cwekeyInstanceId.SetValue("Title", "Register > " + sCWEName);
+            cwekeyInstanceId.SetValue("NumberFormat", strCWENumberFormat);
+            cwekeyInstanceId.SetValue("MediaTypes", "");
+            cwekeyInstanceId.SetValue("MenuLocationType", "ContactContextMenu");
+            cwekeyInstanceId.SetValue("LabelFormat", "Send " + sCWEName);
+            cwekeyInstanceId.SetValue("ContextData", "");
 
-            cwekeyfour.SetValue("Program", "LANRORIA.Lync.NewMessage.exe");
-            cwekeyfour.SetValue("Folder", currLocation);
-            cwekeyfour.SetValue("Parameters", "/userUri \"%1\" /contactUris \"%2\" /messageType \"" + sCWEName + "\"" + (String.IsNullOrWhiteSpace(sTargetUri) == false ? " /targetUri \"" + sTargetUri + "\"" : "") + (String.IsNullOrWhiteSpace(sEstosMetaDirContext) == false ? " /estosMetaDirContext \"" + sEstosMetaDirContext + "\"" : ""));
+            cwekeyInstanceId.SetValue("Program", "LANRORIA.Lync.NewMessage.exe");
+            cwekeyInstanceId.SetValue("Folder", currLocation);
+            cwekeyInstanceId.SetValue("Parameters", "/userUri \"%1\" /contactUris \"%2\" /messageType \"" + sCWEName + "\"" + (String.IsNullOrWhiteSpace(sTargetUri) == false ? " /targetUri \"" + sTargetUri + "\"" : "") + (String.IsNullOrWhiteSpace(sEstosMetaDirContext) == false ? " /estosMetaDirContext \"" + sEstosMetaDirContext + "\"" : ""));
         }
 
         public static void Uninstall(string sCWEGuid)
