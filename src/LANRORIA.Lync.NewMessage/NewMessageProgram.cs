@@ -198,7 +198,7 @@ namespace LANRORIA.Lync.NewMessage
                             {
                                 filter = string.Format("(&(|(objectClass=user)(objectClass=contact))(|(msRTCSIP-Line=*{0}*)(msRTCSIP-PrimaryUserAddress=*{0}*)(telephoneNumber={0})(mail={0})))", EscapeLdapFilterValue(sContactUri));
                             }
-                            SearchResultCollection adresultCollection = FindADObjects(filter, 2, String.IsNullOrWhiteSpace(g_sSearchField) == false ? new string[] { "displayName", "mobile", "facsimileTelephoneNumber", g_sSearchField } : new string[] { "displayName", "mobile", "facsimileTelephoneNumber" }) as SearchResultCollection;
+                            SearchResultCollection adresultCollection = FindADObjects(filter, 2, String.IsNullOrWhiteSpace(g_sSearchField) == false ? new string[] { "displayName", "mobile", "facsimileTelephoneNumber", g_sSearchField } : new string[] { "displayName", "mobile", "facsimileTelephoneNumber" });
 
                             foreach (SearchResult result in adresultCollection)
                             {
@@ -542,11 +542,9 @@ namespace LANRORIA.Lync.NewMessage
                             if (contactobject is Microsoft.Lync.Model.Contact)
                             {
                                 object location = (contactobject as Microsoft.Lync.Model.Contact).GetContactInformation(Microsoft.Lync.Model.ContactInformationType.Location);
+                                if (location != null && !String.IsNullOrWhiteSpace(location.ToString()))
                                 {
-                                    if (location != null && !String.IsNullOrWhiteSpace(location.ToString()))
-                                    {
-                                        sWetterZiel = location.ToString();
-                                    }
+                                    sWetterZiel = location.ToString();
                                 }
                             }
                         }
